@@ -1,0 +1,65 @@
+using System.IO;
+using DashboardNotificationManager;
+using Xunit;
+
+namespace Dashboard.Tests
+{
+    public class NotificationServiceTests
+    {
+        private static readonly string ServiceExe = Path.Combine(ProgramRun.OutputFolder("002_DashboardNotificationManager/src/DashboardNotificationManager"), "DashboardNotificationManager.exe");
+
+        private const string FirmwareNotification = "{\"name\":\"Firmware\",\"version\":\"2.1.0\",\"route\":\"/firmware\",\"device\":{\"model\":\"SSD 990\",\"identifier\":\"S1\"}}";
+
+        [Fact]
+        public void EachNotificationBecomesAToastAndAClickLaunchesTheDashboardAtItsRoute()
+        {
+            using (ProgramRun service = new ProgramRun(ServiceExe, "", ProgramRun.NewHome(), lang: "pt_BR.UTF-8"))
+            {
+                service.WaitFor("Waiting for Dashboard connection");
+                DashboardMessageSender.ConnectToPipeAndSendArgs("DashboardPipe", FirmwareNotification);
+                service.WaitFor("Toast: Update available | Firmware 2.1.0 is available for SSD 990.");
+
+                // A line that isn't a notification is logged, and the next one still works.
+                DashboardMessageSender.ConnectToPipeAndSendArgs("DashboardPipe", "not json");
+                service.WaitFor("Exception in ReadDashboardMessage");
+                DashboardMessageSender.ConnectToPipeAndSendArgs("DashboardPipe", FirmwareNotification.Replace("firmware", "drivers/new").Replace("Firmware", "Driver"));
+                service.WaitFor("Toast: Update available | Driver 2.1.0 is available for SSD 990.");
+
+                // A line on the service's input clicks the last toast.
+                service.WriteLine("");
+                service.WaitFor("Dashboard started with arguments: /drivers/new");
+            }
+        }
+
+        [Fact]
+        public void AddFolderHandsTheFolderToTheDashboard()
+        {
+            string home = ProgramRun.NewHome();
+            using (ProgramRun service = new ProgramRun(ServiceExe, "-addFolder \"" + Path.Combine(home, "my games") + "\"", home))
+            {
+                service.WaitFor("Dashboard received on GameFolderPipe: {\"messageType\":\"context_menu\",\"arguments\":{\"addFolder\":\"" + Path.Combine(home, "my games") + "\"}}");
+            }
+        }
+
+        [Fact]
+        public void UninstallClearsTheToastHistory()
+        {
+            string home = ProgramRun.NewHome();
+            string history = Path.Combine(home, ".local/share/ToastNotifications/DashboardNotificationManager/history.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(history));
+            File.WriteAllText(history, "route=%2Ffirmware\tUpdate available\tFirmware 2.1.0 is available for SSD 990.\n");
+            using (ProgramRun service = new ProgramRun(ServiceExe, "-uninstall", home))
+            {
+                Assert.Equal(0, service.WaitForExit());
+            }
+            Assert.False(File.Exists(history));
+        }
+
+        [Fact]
+        public void AKeyWithoutAStringIsAnError()
+        {
+            TranslationHandler.SelectedLanguageCode = "en-US";
+            Assert.Equal(26, Assert.Throws<TranslationHandlerException>(() => TranslationHandler.GetString("Missing_Key")).ErrorCode);
+        }
+    }
+}
