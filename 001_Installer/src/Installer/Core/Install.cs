@@ -1,6 +1,5 @@
 using Common;
 using Dashboard.Services.Shared;
-using Installer.Resources;
 using Installer.ViewModels;
 using Microsoft.Win32;
 using System;
