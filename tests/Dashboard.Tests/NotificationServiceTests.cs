@@ -61,5 +61,19 @@ namespace Dashboard.Tests
             TranslationHandler.SelectedLanguageCode = "en-US";
             Assert.Equal(26, Assert.Throws<TranslationHandlerException>(() => TranslationHandler.GetString("Missing_Key")).ErrorCode);
         }
+
+        [Fact]
+        public void ToastTextsComeInTheSelectedLanguage()
+        {
+            TranslationHandler.SelectedLanguageCode = "de-DE";
+            try
+            {
+                Assert.Equal("Firmware 2.1.0 ist für SSD 990 verfügbar.", TranslationHandler.GetStringAndFormat("Notification_Text", "Firmware", "2.1.0", "SSD 990"));
+            }
+            finally
+            {
+                TranslationHandler.SelectedLanguageCode = "en-US";
+            }
+        }
     }
 }

@@ -168,5 +168,19 @@ namespace Dashboard.Tests
             Assert.Equal("\"C:\\Program Files\\a b.exe\" \"-uninstall\" \"say \\\"hi\\\"\" \"C:\\dir\\\\\"",
                 CommandLineArguments.Join(new[] { @"C:\Program Files\a b.exe", "-uninstall", "say \"hi\"", @"C:\dir\" }));
         }
+
+        [Fact]
+        public void SetupMessagesComeInTheSelectedLanguage()
+        {
+            TranslationHandler.SelectedLanguageCode = "ja-JP";
+            try
+            {
+                Assert.Equal("エラー 0x1d: フォルダー /opt/Selletor を作成できません。", TranslationHandler.GetStringAndFormat("ERROR_CANNOT_CREATE_FOLDER", "0x1d", "/opt/Selletor"));
+            }
+            finally
+            {
+                TranslationHandler.SelectedLanguageCode = "en-US";
+            }
+        }
     }
 }
