@@ -20,7 +20,7 @@ namespace Dashboard.Tests
         private readonly Process process;
         private readonly List<string> output = new List<string>();
 
-        public ProgramRun(string exePath, string arguments, string home, string workingDirectory = null, string lang = "xx_XX.UTF-8")
+        public ProgramRun(string exePath, string arguments, string home, string lang = "xx_XX.UTF-8")
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(exePath, arguments)
             {
@@ -28,7 +28,7 @@ namespace Dashboard.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                WorkingDirectory = workingDirectory ?? home,
+                WorkingDirectory = home,
             };
             startInfo.EnvironmentVariables["HOME"] = home;
             startInfo.EnvironmentVariables.Remove("XDG_DATA_HOME");
@@ -90,17 +90,16 @@ namespace Dashboard.Tests
         }
 
         /// <summary>Waits until a line holding the text is printed; fails with the output otherwise.</summary>
-        public string WaitFor(string text, int seconds = 30)
+        public void WaitFor(string text, int seconds = 30)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)
             {
                 lock (output)
                 {
-                    string line = output.FirstOrDefault(l => l.Contains(text));
-                    if (line != null)
+                    if (output.Any(line => line.Contains(text)))
                     {
-                        return line;
+                        return;
                     }
                 }
                 Thread.Sleep(100);
