@@ -89,15 +89,15 @@ namespace Dashboard.Tests
             process.StandardInput.Flush();
         }
 
-        /// <summary>Waits until a line holding the text is printed; fails with the output otherwise.</summary>
-        public void WaitFor(string text, int seconds = 30)
+        /// <summary>Waits until lines holding the text are printed the given times; fails with the output otherwise.</summary>
+        public void WaitFor(string text, int seconds = 30, int times = 1)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)
             {
                 lock (output)
                 {
-                    if (output.Any(line => line.Contains(text)))
+                    if (output.Count(line => line.Contains(text)) >= times)
                     {
                         return;
                     }

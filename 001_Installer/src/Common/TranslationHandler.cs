@@ -85,12 +85,14 @@ namespace Common
                 }
 
                 string localLanguage = "";
+#if !NETFX2
                 // get user default UI local name
                 StringBuilder sb = new StringBuilder(_localNameMaxLength);
                 if (GetUserDefaultLocaleName(sb, sb.Capacity) > 0)
                 {
                     localLanguage = sb.ToString();
                 }
+#endif
 
                 if (!string.IsNullOrEmpty(localLanguage) &&
                     LanguageCodeSupported(localLanguage))
@@ -136,8 +138,8 @@ namespace Common
                     // v = name of the language resource file
                     string v = "Installer.Resources.LangResource_" + langCode;
                     // Get the Stream from the executable from within its /Resources folder.
-                    Stream file = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(v);
-
+                    // The stream is disposed on leaving, which releases the reader's source too.
+                    using (Stream file = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(v))
                     if (file != null)
                     {
                         // Create a ResourceReader from that language's resx file.

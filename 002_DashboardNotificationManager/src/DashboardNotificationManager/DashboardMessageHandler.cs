@@ -97,6 +97,13 @@ namespace DashboardNotificationManager
             catch (Exception e)
             {
                 Serilog.Log.Error($"Thread {threadID} | Exception connecting to Dashboard server. {e}");
+
+                // Release the failed pipe and let a later timer tick start the server again
+                dashboardPipeServer?.Dispose();
+                lock (awaitingDashboardConnectionLock)
+                {
+                    awaitingDashboardConnection = false;
+                }
             }
         }
         /// <summary>
@@ -139,6 +146,13 @@ namespace DashboardNotificationManager
             catch (Exception e)
             {
                 Serilog.Log.Error($"Thread {threadID} | Exception connecting to Dashboard server. {e}");
+
+                // Release the failed pipe and let a later timer tick start the server again
+                dashboardPipeServer?.Dispose();
+                lock (awaitingDashboardConnectionLock)
+                {
+                    awaitingDashboardConnection = false;
+                }
             }
         }
 
@@ -159,9 +173,9 @@ namespace DashboardNotificationManager
             {
                 try
                 {
-                    // Throws NullReferenceException if the constructor's async start failed before
-                    // the pipe was assigned; the catch below only logs it.
-                    if (dashboardPipeServer.IsConnected)
+                    // The pipe is still null if the constructor's async start failed before it was
+                    // assigned; the server is then started as if it were not connected.
+                    if (dashboardPipeServer != null && dashboardPipeServer.IsConnected)
                     {
                         // If dashboardNotificationManager is connected to SSDD,
                         // read any incoming requests from SSDD

@@ -38,6 +38,13 @@ namespace DashboardNotificationManager
                 // AddGameFolder: launch DerivedWindow with preexisting message + path
                 if (args[i].Equals("-addFolder"))
                 {
+                    // The folder must follow the switch
+                    if (i + 1 == args.Length)
+                    {
+                        Log.Error("-addFolder needs a folder after it");
+                        return;
+                    }
+
                     string dashboardPipeName = "GameFolderPipe";
 
                     // Create a new dashboard message

@@ -140,8 +140,7 @@ namespace DashboardNotificationManager
                     string resourceFile = "DashboardNotificationManager.Resources.LangResource_" + languageCode;
                     // Embedded resource name has the form Namespace.Resources.LangResource_xx-XX,
                     // e.g. LangResource_de-DE for German.
-                    Stream embeddedStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceFile);
-
+                    using (Stream embeddedStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceFile))
                     if (embeddedStream != null)
                     {
                         // Grab the language resource
@@ -151,8 +150,8 @@ namespace DashboardNotificationManager
                         IDictionaryEnumerator enumerator = languageResource.GetEnumerator();
                         while (enumerator.MoveNext())
                         {
-                            // Linear scan over the whole resource for each call; the stream and
-                            // reader are never disposed.
+                            // Linear scan over the whole resource for each call; the stream is
+                            // disposed on leaving, which closes the reader's source.
                             if (enumerator.Key.Equals(queryString))
                             {
                                 return enumerator.Value.ToString();
