@@ -17,10 +17,10 @@ namespace Installer.Core
     {
         RegistryHelper registry;
         string language;
-        public Install(string langauge)
+        public Install(string language)
         {
             registry = new RegistryHelper();
-            language = langauge;
+            this.language = language;
         }
 
         internal static void ExtractDashboardArchive(string archivePath, string destinationDirectory)
@@ -273,7 +273,7 @@ namespace Installer.Core
             if (!bgworker.CancellationPending)
             {
                 bgworker.ReportProgress(90);
-                string setupPath = System.IO.Path.Combine(new[] { Globals.DashboardFolder + Globals.SetupName });
+                string setupPath = Path.Combine(Globals.DashboardFolder + Globals.SetupName);
                 // A copy of the running setup is kept in the install folder because the uninstall
                 // string points there.
                 File.Copy(Globals.SetupPath, setupPath, true);
@@ -377,7 +377,7 @@ namespace Installer.Core
             // The same link object is saved twice, once to the desktop and once to the Start menu.
             IShellLink shellLink = (IShellLink)new ShellLink();
 
-            string dashpath = System.IO.Path.Combine(new[] { Globals.DashboardFolder + Globals.DashboardExe });
+            string dashpath = Path.Combine(Globals.DashboardFolder + Globals.DashboardExe);
 
             if (!File.Exists(dashpath))
             {
