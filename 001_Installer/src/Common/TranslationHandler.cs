@@ -135,27 +135,27 @@ namespace Common
             {
                 try
                 {
-                    // v = name of the language resource file
-                    string v = "Installer.Resources.LangResource_" + langCode;
+                    // The name of the language resource file
+                    string resourceFile = "Installer.Resources.LangResource_" + langCode;
                     // Get the Stream from the executable from within its /Resources folder.
                     // The stream is disposed on leaving, which releases the reader's source too.
-                    using (Stream file = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(v))
+                    using (Stream file = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceFile))
                     if (file != null)
                     {
                         // Create a ResourceReader from that language's resx file.
-                        ResourceReader rr = new ResourceReader(file);
+                        ResourceReader languageResource = new ResourceReader(file);
 
                         // create an iDictionaryEnumerator to perform the lookup
-                        System.Collections.IDictionaryEnumerator id = rr.GetEnumerator();
+                        IDictionaryEnumerator enumerator = languageResource.GetEnumerator();
 
                         // Loop to find the english string the user can read.
-                        while (id.MoveNext())
+                        while (enumerator.MoveNext())
                         {
                             // You could check .Key or .Value for the english string depending on
                             // which was passed in, but the UI will send the string you have assigned as "key"
-                            if (id.Key.Equals(queryString))
+                            if (enumerator.Key.Equals(queryString))
                             {
-                                return id.Value.ToString();
+                                return enumerator.Value.ToString();
                             }
                         }
                     }

@@ -69,9 +69,9 @@ namespace DashboardNotificationManager
         {
             get
             {
-                Dictionary<string, string>.KeyCollection k = _languages.Keys;
+                Dictionary<string, string>.KeyCollection keyColl = _languages.Keys;
                 List<string> supportedLanguages = new List<string>();
-                foreach (string language in k)
+                foreach (string language in keyColl)
                 {
                     supportedLanguages.Add(language);
                 }
@@ -221,10 +221,10 @@ namespace DashboardNotificationManager
         /// </summary>
         internal static string GetLanguage()
         {
-            Dictionary<string, string>.KeyCollection k = _languages.Keys;
+            Dictionary<string, string>.KeyCollection keyColl = _languages.Keys;
             // Default to English
             string language = _defaultLanguageKey;
-            foreach (string key in k)
+            foreach (string key in keyColl)
             {
                 // Without a break, the last matching key wins; codes are unique in the table, so
                 // at most one matches.
