@@ -162,8 +162,6 @@ namespace DashboardNotificationManager
         /// </summary>
         private void OnDashboardTimer(Object stateInfo)
         {
-            AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
-
             // Get current thread ID to track what's going on 
             int threadID = Environment.CurrentManagedThreadId;
 
